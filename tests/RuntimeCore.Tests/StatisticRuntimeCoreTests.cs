@@ -44,6 +44,20 @@ public sealed class StatisticRuntimeCoreTests
     }
 
     [Fact]
+    public void EachFunctionHasAsManyParametersAsItsCFunction()
+    {
+        var arities = Regex.Matches(Core.GetSourceTemplate(new()), @"^static [\w ]+?\*?(rb_stat_\w+)\(([^)]*)\)", RegexOptions.Multiline)
+            .ToDictionary(match => match.Groups[1].Value, match => match.Groups[2].Value is "void" or "" ? 0 : match.Groups[2].Value.Split(',').Length);
+        foreach (var language in Languages)
+        {
+            foreach (var function in Core.LanguageBindings[language]().Members.Where(member => member.Kind == RuntimeLanguageMemberKind.Function))
+            {
+                Assert.True(arities[function.CFunction!] == function.Parameters.Count, $"{language} {function.Name}");
+            }
+        }
+    }
+
+    [Fact]
     public void DatasetsHoldAndReleaseValues()
         => Expect("""
             int h=rb_stat_data_create();
